@@ -23,6 +23,24 @@ namespace Quest.LogReader.SqlServer.SLS
 
 		#endregion	// Members
 
+		#region Constructors
+		/// <summary>
+		/// Copies the data and the fields of a block set read by SLSProcessorLibrary
+		/// </summary>
+		unsafe public SLSData( SetBlock* block, int recordsetIndex )
+		{
+			m_data = new ReadOnlySpan<byte>( block->data, (int)block->actualSize ).ToArray();
+			m_blockCount = block->blockCount;
+			m_actualSize = block->actualSize;
+			m_originalSize = block->originalSize;
+			m_threadCount = block->threadCount;
+			m_fileIndex = block->fileIndex;
+			m_fileOffset = block->fileOffset;
+			m_completionCode = block->completionCode;
+			m_recordsetIndex = recordsetIndex;
+		}
+		#endregion	// Constructors
+
 		#region Properties
 
 		// Blocks data
