@@ -10,9 +10,9 @@ namespace Quest.LogReader.SqlServer.SLS.Tests
 	public class SLSAPIWrapperTests
 	{
 		// Two whole sets of 16 blocks and a short block
-		private static string writeLog( out byte[] bytes )
+		private static string writeLog()
 		{
-			bytes = new byte[ 2 * 16 * 512 + 100 ];
+			byte[] bytes = new byte[ 2 * 16 * 512 + 100 ];
 			new Random( 1 ).NextBytes( bytes );
 			string path = Path.GetTempFileName();
 			File.WriteAllBytes( path, bytes );
@@ -28,8 +28,7 @@ namespace Quest.LogReader.SqlServer.SLS.Tests
 		[ Fact ]
 		public void OpenReadsTheFileSetBySetThenFinishes()
 		{
-			byte[] bytes;
-			string path = writeLog( out bytes );
+			string path = writeLog();
 			List<SLSData> sets = new List<SLSData>();
 			SLSFinishEventArgs finish = null;
 			using ( SLSAPIWrapper api = new SLSAPIWrapper() )
@@ -41,15 +40,14 @@ namespace Quest.LogReader.SqlServer.SLS.Tests
 			Assert.Equal( new long[] { 0, 8192, 16384 }, sets.Select( s => s.FileOffset ) );
 			Assert.Equal( new[] { 16, 16, 1 }, sets.Select( s => s.BlockCount ) );
 			Assert.All( sets, s => Assert.Equal( 3, s.RecordsetIndex ) );
-			Assert.Equal( bytes, sets.SelectMany( s => s.Data ) );
+			Assert.Equal( File.ReadAllBytes( path ), sets.SelectMany( s => s.Data ) );
 			Assert.Equal( 0, finish.Retcode );
 		}
 
 		[ Fact ]
 		public void CancelStopsAfterTheSet()
 		{
-			byte[] bytes;
-			string path = writeLog( out bytes );
+			string path = writeLog();
 			int reads = 0;
 			using ( SLSAPIWrapper api = new SLSAPIWrapper() )
 			{
@@ -79,8 +77,7 @@ namespace Quest.LogReader.SqlServer.SLS.Tests
 		[ Fact ]
 		public void CloseFileAndDisposeCloseTheDescriptor()
 		{
-			byte[] bytes;
-			string path = writeLog( out bytes );
+			string path = writeLog();
 			int fd = -1;
 			SLSAPIWrapper api = new SLSAPIWrapper();
 			api.Read += ( sender, e ) => fd = e.Data.FileIndex;
@@ -111,8 +108,7 @@ namespace Quest.LogReader.SqlServer.SLS.Tests
 		[ Fact ]
 		public void FinalizerClosesTheFile()
 		{
-			byte[] bytes;
-			string path = writeLog( out bytes );
+			string path = writeLog();
 			int fd = openAndLeave( path );
 			Assert.Equal( path, target( fd ) );
 			GC.Collect();
