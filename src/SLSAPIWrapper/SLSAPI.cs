@@ -220,10 +220,9 @@ namespace Quest.LogReader.SqlServer.SLS
 		public event SLSReadEventHandler Read;
 
 		// wrapper for raising event Read
-		protected void raise_Read( object sender, Quest.LogReader.SqlServer.SLS.SLSReadEventArgs e )
+		protected void raise_Read( object sender, SLSReadEventArgs e )
 		{
-			SLSReadEventHandler myHandler = null;
-			myHandler = Read;
+			SLSReadEventHandler myHandler = Read;
 			if ( myHandler != null )
 			{
 				myHandler( sender, e );
@@ -237,10 +236,9 @@ namespace Quest.LogReader.SqlServer.SLS
 		public event SLSFinishEventHandler Finish;
 
 		// wrapper for raising event Finish
-		protected void raise_Finish( object sender, Quest.LogReader.SqlServer.SLS.SLSFinishEventArgs e )
+		protected void raise_Finish( object sender, SLSFinishEventArgs e )
 		{
-			SLSFinishEventHandler myHandler = null;
-			myHandler = Finish;
+			SLSFinishEventHandler myHandler = Finish;
 			if ( myHandler != null )
 			{
 				myHandler( sender, e );
@@ -284,8 +282,7 @@ namespace Quest.LogReader.SqlServer.SLS
 		[ return: MarshalAs( UnmanagedType.U1 ) ]
 		unsafe public bool OnReadInternal( SetBlock* block )
 		{
-			SLSReadEventArgs myEventArgs = null;
-			myEventArgs = new SLSReadEventArgs( new SLSData( block, m_recordsetIndex ) );
+			SLSReadEventArgs myEventArgs = new SLSReadEventArgs( new SLSData( block, m_recordsetIndex ) );
 			raise_Read( this, myEventArgs );
 			bool result = !myEventArgs.Cancel;
 			return result;
