@@ -260,8 +260,7 @@ namespace Quest.LogReader.SqlServer.SLS
 		/// </summary>
 		public int Open( string path, string pass )
 		{
-			int retcode = Open( path, pass, 0 );
-			return retcode;
+			return Open( path, pass, 0 );
 		}
 
 		/// <summary>
@@ -269,8 +268,7 @@ namespace Quest.LogReader.SqlServer.SLS
 		/// </summary>
 		public int Open( string path )
 		{
-			int retcode = Open( path, String.Empty, 0 );
-			return retcode;
+			return Open( path, String.Empty, 0 );
 		}
 
 		#endregion	// Methods
@@ -284,8 +282,7 @@ namespace Quest.LogReader.SqlServer.SLS
 		{
 			SLSReadEventArgs myEventArgs = new SLSReadEventArgs( new SLSData( block, m_recordsetIndex ) );
 			raise_Read( this, myEventArgs );
-			bool result = !myEventArgs.Cancel;
-			return result;
+			return !myEventArgs.Cancel;
 		}
 
 		/// <summary>
