@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace Quest.LogReader.SqlServer.SLS
 {
@@ -134,9 +133,7 @@ namespace Quest.LogReader.SqlServer.SLS
 		// Stop reading process
 		public bool Cancel
 		{
-			[ return: MarshalAs( UnmanagedType.U1 ) ]
 			get { return m_cancel; }
-			[ param: MarshalAs( UnmanagedType.U1 ) ]
 			set { m_cancel = value; }
 		}
 		#endregion	// Properties
@@ -277,7 +274,6 @@ namespace Quest.LogReader.SqlServer.SLS
 		/// <summary>
 		/// Executes Read Event
 		/// </summary>
-		[ return: MarshalAs( UnmanagedType.U1 ) ]
 		unsafe public bool OnReadInternal( SetBlock* block )
 		{
 			SLSReadEventArgs myEventArgs = new SLSReadEventArgs( new SLSData( block, m_recordsetIndex ) );
@@ -297,7 +293,7 @@ namespace Quest.LogReader.SqlServer.SLS
 
 		#region IDisposable Members
 
-		protected virtual void Dispose( [ MarshalAs( UnmanagedType.U1 ) ] bool disposing )
+		protected virtual void Dispose( bool disposing )
 		{
 			if ( disposing ) 
 			{
