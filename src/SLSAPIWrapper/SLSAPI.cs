@@ -245,7 +245,7 @@ namespace Quest.LogReader.SqlServer.SLS
 
 		#region Methods
 		/// <summary>
-		/// Works as s destructor
+		/// Works as a destructor
 		/// </summary>
 		private void closeApiWrapper()
 		{
@@ -284,7 +284,7 @@ namespace Quest.LogReader.SqlServer.SLS
 		/// <summary>
 		/// Closes file without destructing SLSProcessorLibrary object
 		/// </summary>
-		unsafe public static void CloseFile( int fId )
+		public static void CloseFile( int fId )
 		{
 			_close( fId );
 		}
